@@ -207,7 +207,7 @@ namespace BackupService
         private void servisRun()
         {
             // Servis doğrudan açılamaz
-            if (Environment.UserInteractive)
+            if (Environment.UserInteractive && OperatingSystem.IsWindows())
             {
                 Serilog.Log.Warning("Bu uygulama doğrudan çalıştırılamaz. Lütfen servis olarak kurun.");
                 Thread.Sleep(3000);
@@ -816,14 +816,19 @@ namespace BackupService
             {
                 try
                 {
-                    PipeSecurity pipeSecurity = new PipeSecurity();
-                    SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-                    pipeSecurity.AddAccessRule(new PipeAccessRule(sid, PipeAccessRights.ReadWrite, AccessControlType.Allow));
+                    PipeSecurity pipeSecurity = null;
+                    if (OperatingSystem.IsWindows())
+                    {
+                        pipeSecurity = new PipeSecurity();
+                        SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+                        pipeSecurity.AddAccessRule(new PipeAccessRule(sid, PipeAccessRights.ReadWrite, AccessControlType.Allow));
+                    }
                     // Only one instance is allowed, in the In direction and in message mode, and
                     // it is readable and writable by everyone (WorldSid). A new pipe is created
                     // for each connection, because the using block disposes it after a single
-                    // message.
-                    using (NamedPipeServerStream pipeServer = NamedPipeServerStreamAcl.Create(
+                    // message. Pipe ACLs and message mode exist only on Windows; elsewhere a plain
+                    // byte-mode pipe of the same name is opened.
+                    using (NamedPipeServerStream pipeServer = OperatingSystem.IsWindows() ? NamedPipeServerStreamAcl.Create(
                         "ElmenexYedeklemeZamanlayiciKontrolcusu",
                         PipeDirection.In,
                         1,
@@ -831,7 +836,8 @@ namespace BackupService
                         PipeOptions.Asynchronous,
                         0,
                         0,
-                        pipeSecurity))
+                        pipeSecurity)
+                        : new NamedPipeServerStream("ElmenexYedeklemeZamanlayiciKontrolcusu", PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
                     {
                         Serilog.Log.Information("Pipe dinleyicisi başlatıldı, WinForms'tan gelecek saat güncelleme bekleniyor...");
                         await pipeServer.WaitForConnectionAsync(cancellationToken);

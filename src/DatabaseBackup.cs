@@ -182,27 +182,7 @@ namespace BackupService
 
                 // The loaded logs replace the company lists, so after this point index i refers to
                 // a log record rather than to the company backed up above.
-                var backupLogList = myFtp.GetBackupLogsByCustomer(CompanyIds.Count);
-
-                CompanyIds.Clear();
-                CompanyNames.Clear();
-                LogIds.Clear();
-
-                FilePaths.Clear();
-                FileSizes.Clear();
-
-                foreach (BackupLogRecord backupLog in backupLogList)
-                {
-                    LogIds.Add(backupLog.yedeklemeLog_ID);
-
-                    FilePaths.Add(backupLog.filePath);
-
-                    FileSizes.Add(backupLog.fileSize);
-
-                    CompanyNames.Add(backupLog.companyName);
-
-                    CompanyIds.Add(backupLog.companyID);
-                }
+                LoadBackupLogs(myFtp.GetBackupLogsByCustomer(CompanyIds.Count));
 
                 if (!TransferBackups())
                 {
@@ -222,6 +202,32 @@ namespace BackupService
                 errMan.ERRInformMe(BackupWorker.registeredSerial, "-", "BackupDatabase.DatabaseBackupStart - :" + exc.Message + " #" + EventID + "002");
 
                 return false;
+            }
+        }
+
+        /// <summary>
+        /// Fills the five parallel lists from the backup logs, replacing what they held.
+        /// </summary>
+        public void LoadBackupLogs(List<BackupLogRecord> backupLogList)
+        {
+            CompanyIds.Clear();
+            CompanyNames.Clear();
+            LogIds.Clear();
+
+            FilePaths.Clear();
+            FileSizes.Clear();
+
+            foreach (BackupLogRecord backupLog in backupLogList)
+            {
+                LogIds.Add(backupLog.yedeklemeLog_ID);
+
+                FilePaths.Add(backupLog.filePath);
+
+                FileSizes.Add(backupLog.fileSize);
+
+                CompanyNames.Add(backupLog.companyName);
+
+                CompanyIds.Add(backupLog.companyID);
             }
         }
 

@@ -1,0 +1,18 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace BackupService
+{
+    internal class PayloadTagger
+    {
+        /// <summary>
+        /// Returns the JSON payload with the tag added as one more property.
+        /// </summary>
+        public static string SendPostRequest(string payload, string tag)
+        {
+            JObject json = JObject.Parse(payload);
+            json["tag"] = tag;
+            return json.ToString(Formatting.None);
+        }
+    }
+}
