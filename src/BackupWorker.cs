@@ -185,9 +185,11 @@ namespace BackupService
                     using (CancellationTokenSource linkedSource = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken, _scheduleCancellation.Token))
                     {
                         Serilog.Log.Information($"Bir sonraki yedekleme {sonrakiYedekleme} tarihinde gerçekleşecek. Şu anki saat: {suAn}. Bekleme süresi: {dinamikBekleme}.");
-                        await Task.Delay(dinamikBekleme, linkedSource.Token);
-                        // The delay ends at the whole minute of backupTime, so the "HH:mm"
-                        // comparison inside normally matches.
+                        // Task.Delay may end a few milliseconds early, which would compare the
+                        // minute before backupTime and then move the target to tomorrow. Ending one
+                        // second into the minute of backupTime keeps the "HH:mm" comparison inside
+                        // matching.
+                        await Task.Delay(dinamikBekleme + TimeSpan.FromSeconds(1), linkedSource.Token);
                         ProcessZamanKontrolu();
                     }
                 }
