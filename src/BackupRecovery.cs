@@ -129,11 +129,12 @@ namespace BackupService
         }
     }
 
-    public class BackupLogRecord
+    /// <summary>
+    /// A backup log with the file path and size read back from its payload.
+    /// </summary>
+    public class BackupLogRecord : BackupFileInfo
     {
         private string YedeklemeLog_ID;
-        private string FilePath;
-        private string FileSize;
         private string CompanyName;
         private string CompanyID;
 
@@ -141,18 +142,6 @@ namespace BackupService
         {
             get { return YedeklemeLog_ID; }
             set { YedeklemeLog_ID = value; }
-        }
-
-        public string filePath
-        {
-            get { return FilePath; }
-            set { FilePath = value; }
-        }
-
-        public string fileSize
-        {
-            get { return FileSize; }
-            set { FileSize = value; }
         }
 
         public string companyName

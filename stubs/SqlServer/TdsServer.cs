@@ -372,7 +372,7 @@ namespace SqlServerStandIn
                 int pos = BitConverter.ToInt32(p, 0);
                 int nameLength = BitConverter.ToUInt16(p, pos);
                 pos += 2;
-                string procedure = "sp_executesql";
+                string procedure;
                 if (nameLength == 0xFFFF)
                 {
                     procedure = BitConverter.ToUInt16(p, pos) == 10 ? "sp_executesql" : "#" + BitConverter.ToUInt16(p, pos);
