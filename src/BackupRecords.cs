@@ -15,8 +15,8 @@ namespace BackupService
         public static bool SaveBackupRecord
             (string customerNo, string filePath, string fileSize, string companyID, string companyName)
         {
-            SqlConnection conn = DatabaseConnector.GetVerimSQL();
-            SqlCommand cmd = new SqlCommand();
+            using SqlConnection conn = DatabaseConnector.GetVerimSQL();
+            using SqlCommand cmd = new SqlCommand();
             cmd.Connection = conn;
             SqlDataReader datas;
 
@@ -112,8 +112,8 @@ namespace BackupService
         {
             try
             {
-                SqlConnection conn = DatabaseConnector.GetVerimSQL();
-                SqlCommand cmd = new SqlCommand();
+                using SqlConnection conn = DatabaseConnector.GetVerimSQL();
+                using SqlCommand cmd = new SqlCommand();
                 cmd.Connection = conn;
                 cmd.CommandText = "UPDATE ELMENEXYEDEKLEME SET ManuelSilindi='true' WHERE MusteriNo=@MusteriNo AND DosyaYolu=@DosyaYolu";
                 cmd.Parameters.AddWithValue("@MusteriNo", customerNo ?? "");
@@ -156,8 +156,8 @@ namespace BackupService
 
             try
             {
-                SqlConnection conn = DatabaseConnector.GetVerimSQL();
-                SqlCommand cmd = new SqlCommand();
+                using SqlConnection conn = DatabaseConnector.GetVerimSQL();
+                using SqlCommand cmd = new SqlCommand();
                 cmd.Connection = conn;
                 cmd.CommandText = "UPDATE ELMENEXYEDEKLEME SET OtomatikSilindi='true' WHERE MusteriNo=@MusteriNo AND DosyaYolu=@DosyaYolu";
                 cmd.Parameters.AddWithValue("@MusteriNo", customerNo ?? "");
@@ -199,8 +199,8 @@ namespace BackupService
 
                 if (companyID == "-1") { ignoreRecords = true; }
 
-                SqlConnection conn = DatabaseConnector.GetVerimSQL();
-                SqlCommand cmd = new SqlCommand();
+                using SqlConnection conn = DatabaseConnector.GetVerimSQL();
+                using SqlCommand cmd = new SqlCommand();
                 cmd.Connection = conn;
 
                 // For "-1" the count also includes records with a null FirmaID, matching how
@@ -221,7 +221,7 @@ namespace BackupService
                 }
 
                 cmd.Connection.Open();
-                SqlDataReader da = cmd.ExecuteReader();
+                using SqlDataReader da = cmd.ExecuteReader();
 
                 if (da.HasRows)
                 {

@@ -48,15 +48,15 @@ namespace BackupService
         /// </summary>
         public static DateTime GetFirstBackupDate()
         {
-            SqlConnection conn = DatabaseConnector.GetVerimSQL();
-            SqlCommand cmd = new SqlCommand();
+            using SqlConnection conn = DatabaseConnector.GetVerimSQL();
+            using SqlCommand cmd = new SqlCommand();
             cmd.Connection = conn;
             cmd.CommandText = "SELECT TOP 1 SonDegisiklikTarihi FROM ELMENEXYEDEKLEME WHERE ManuelSilindi='false' AND OtomatikSilindi='false' AND MusteriNo=@MusteriNo ORDER BY Yedekleme_ID ASC";
             cmd.Parameters.AddWithValue("@MusteriNo", BackupWorker.activeSerial ?? "");
             try
             {
                 cmd.Connection.Open();
-                SqlDataReader dr = cmd.ExecuteReader();
+                using SqlDataReader dr = cmd.ExecuteReader();
 
                 if (dr.Read())
                 {

@@ -33,6 +33,7 @@ namespace BackupService
         private string FirmaSembol = "TALSAZO-";
         private ErrorReporter _errorReporter = new ErrorReporter();
         private CancellationTokenSource _scheduleCancellation = new CancellationTokenSource();
+        private readonly object _scheduleLock = new object();
         private static Timer ucretsizVersiyonManuelTimer;
         public static string driveLetter = "";
         public static string dbDataSource = "";
@@ -178,11 +179,21 @@ namespace BackupService
                         sonrakiYedekleme = sonrakiYedekleme.AddDays(1);
                     }
                     TimeSpan dinamikBekleme = sonrakiYedekleme - suAn;
+                    // Every wait ends in a later minute than the last backup, and ProcessZamanKontrolu
+                    // is only called inside the backup minute, so its once-per-minute flag is
+                    // cleared here; otherwise it would stay set after the first scheduled backup.
+                    _isForceWait = false;
 
                     // The delay ends when the service stops or when RestartSchedule cancels
                     // _scheduleCancellation. A fresh linked source is built on every pass, because
-                    // RestartSchedule replaces the source it links to.
-                    using (CancellationTokenSource linkedSource = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken, _scheduleCancellation.Token))
+                    // RestartSchedule replaces the source it links to. RestartSchedule runs on the
+                    // pipe task, so the source is read under the same lock it is replaced under.
+                    CancellationTokenSource linkedSource;
+                    lock (_scheduleLock)
+                    {
+                        linkedSource = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken, _scheduleCancellation.Token);
+                    }
+                    using (linkedSource)
                     {
                         Serilog.Log.Information($"Bir sonraki yedekleme {sonrakiYedekleme} tarihinde gerçekleşecek. Şu anki saat: {suAn}. Bekleme süresi: {dinamikBekleme}.");
                         // Task.Delay may end a few milliseconds early, which would compare the
@@ -740,8 +751,8 @@ namespace BackupService
             // therefore has to use the same "HH:mm" form, for example "09:05" and not "9:05".
             if (backupTime == time)
             {
-                // _isForceWait allows only one backup per matching minute. It is cleared only on a
-                // call outside that minute.
+                // _isForceWait allows only one backup per matching minute. It is cleared on a call
+                // outside that minute and before each wait in ExecuteAsync.
                 if (!_isForceWait)
                 {
                     // A missing network skips this run only. The flag stays clear, so the next
@@ -872,9 +883,12 @@ namespace BackupService
         {
             // Cancel must run before Dispose. The cancel is what wakes the waiting delay in
             // ExecuteAsync, and only after that is the old source replaced for the next pass.
-            _scheduleCancellation.Cancel();
-            _scheduleCancellation.Dispose();
-            _scheduleCancellation = new CancellationTokenSource();
+            lock (_scheduleLock)
+            {
+                _scheduleCancellation.Cancel();
+                _scheduleCancellation.Dispose();
+                _scheduleCancellation = new CancellationTokenSource();
+            }
         }
     }
 }

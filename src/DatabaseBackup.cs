@@ -67,7 +67,7 @@ namespace BackupService
             try
             {
                 cmd.Connection.Open();
-                SqlDataReader da = cmd.ExecuteReader();
+                using SqlDataReader da = cmd.ExecuteReader();
 
                 while (da.Read())
                 {
@@ -80,6 +80,7 @@ namespace BackupService
             }
             catch (Exception er)
             {
+                cmd.Connection.Close();
                 string temp = "HATA! --> " + er.Message + " --> " + EventID + "001";
                 ErrorLogger.VisibleError(temp);
                 Log.Error(temp + " " + DateTime.Now.ToString());
@@ -94,8 +95,8 @@ namespace BackupService
         /// </summary>
         public bool RunBackup()
         {
-            SqlCommand cmd = new SqlCommand();
-            SqlConnection conn = DatabaseConnector.GetVerimSQLforV11();
+            using SqlCommand cmd = new SqlCommand();
+            using SqlConnection conn = DatabaseConnector.GetVerimSQLforV11();
 
             cmd.Connection = conn;
 

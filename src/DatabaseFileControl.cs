@@ -18,8 +18,8 @@ namespace BackupService
         public static int LoadBackupFiles()
         {
             int returnValue = 0;
-            SqlConnection conn = DatabaseConnector.GetVerimSQL();
-            SqlCommand cmd = new SqlCommand();
+            using SqlConnection conn = DatabaseConnector.GetVerimSQL();
+            using SqlCommand cmd = new SqlCommand();
             cmd.Connection = conn;
 
             cmd.CommandText = "SELECT * FROM ELMENEXYEDEKLEME WHERE MusteriNo=@MusteriNo AND ManuelSilindi='false' AND OtomatikSilindi='false'";
@@ -29,7 +29,7 @@ namespace BackupService
             {
                 BackupFiles.Clear();
                 cmd.Connection.Open();
-                SqlDataReader da = cmd.ExecuteReader();
+                using SqlDataReader da = cmd.ExecuteReader();
 
                 while (da.Read())
                 {

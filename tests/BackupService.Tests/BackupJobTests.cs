@@ -1,3 +1,4 @@
+using System.Net.NetworkInformation;
 using Xunit;
 
 namespace BackupService.Tests
@@ -103,6 +104,24 @@ namespace BackupService.Tests
             BackupWorker.backupLatestOnly = true;
             Assert.Equal(1, backup.LoadCompanies());
             Assert.Equal("3", backup.CompanyIds[0]);
+        }
+
+        [Fact]
+        public void RecordReadsGiveTheirConnectionsBack()
+        {
+            int port = int.Parse(BackupWorker.dbDataSource.Split(',')[1]);
+            int OpenConnections() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections()
+                .Count(connection => connection.RemoteEndPoint.Port == port && connection.State == TcpState.Established);
+            BackupFileLoader.LoadBackupFiles();
+            int before = OpenConnections();
+
+            for (int i = 0; i < 10; i++)
+            {
+                BackupScheduler.GetFirstBackupDate();
+                BackupFileLoader.LoadBackupFiles();
+            }
+
+            Assert.InRange(OpenConnections(), 0, before);
         }
 
         [Theory]

@@ -46,14 +46,35 @@ namespace BackupService.Tests
 
         private int LogCount(string start) => env.Logs.Count(line => line.StartsWith(start));
 
+        private static void SendScheduleReset()
+        {
+            using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", "ElmenexYedeklemeZamanlayiciKontrolcusu", PipeDirection.Out))
+            {
+                pipe.Connect(5000);
+                StreamWriter writer = new StreamWriter(pipe);
+                writer.WriteLine("SAATI_GUNCELLE");
+                writer.Flush();
+            }
+        }
+
         [Fact]
-        public void BackupRunsInTheMinuteOfTheBackupTime()
+        public void BackupRunsInTheMinuteOfTheBackupTimeAndAgainAfterTheTimeChanges()
         {
             env.Sql("INSERT INTO FIRMA (Firma_ID, FIRMAUNVANI, ISFTPUPLOAD) VALUES (1, 'Birinci A.Ş.', 1)");
             env.Sql("INSERT INTO FTPUSER (BackupTime) VALUES (@T)", ("@T", DateTime.Now.AddSeconds(70).ToString("HH:mm")));
             BackupWorker.hasCompanies = true;
+            bool changed = false;
 
-            RunWorkerUntil(() => env.Count("ELMENEXYEDEKLEME WHERE FirmaID=1") == 1, 90);
+            // After the first scheduled backup the desktop tool moves the time to the next minute.
+            RunWorkerUntil(() => env.Count("ELMENEXYEDEKLEME WHERE FirmaID=1") == 2, 160, () =>
+            {
+                if (!changed && env.Count("ELMENEXYEDEKLEME WHERE FirmaID=1") == 1)
+                {
+                    env.Sql("INSERT INTO FTPUSER (BackupTime) VALUES (@T)", ("@T", DateTime.Now.AddSeconds(70).ToString("HH:mm")));
+                    SendScheduleReset();
+                    changed = true;
+                }
+            });
         }
 
         [Fact]
@@ -66,13 +87,7 @@ namespace BackupService.Tests
             {
                 if (!sent && LogCount("Bir sonraki yedekleme") == 1 && LogCount("Pipe dinleyicisi başlatıldı") == 1)
                 {
-                    using (NamedPipeClientStream pipe = new NamedPipeClientStream(".", "ElmenexYedeklemeZamanlayiciKontrolcusu", PipeDirection.Out))
-                    {
-                        pipe.Connect(5000);
-                        StreamWriter writer = new StreamWriter(pipe);
-                        writer.WriteLine("SAATI_GUNCELLE");
-                        writer.Flush();
-                    }
+                    SendScheduleReset();
                     sent = true;
                 }
             });
