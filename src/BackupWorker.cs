@@ -285,11 +285,11 @@ namespace BackupService
                     string[] connectionStringList = connectionString.Split(';');
 
                     // With no Password= segment, only the Data Source is required, and
-                    // DatabaseConnector is switched to its alternate mode.
-                    bool isQueryElmenex = connectionStringList.Any(x => x.StartsWith("Password=", StringComparison.OrdinalIgnoreCase));
-                    if (!isQueryElmenex)
+                    // DatabaseConnector is switched to Windows authentication.
+                    bool hasPassword = connectionStringList.Any(x => x.StartsWith("Password=", StringComparison.OrdinalIgnoreCase));
+                    if (!hasPassword)
                     {
-                        DatabaseConnector.isAlternateSendersrvcer = true;
+                        DatabaseConnector.useWindowsAuthentication = true;
                         for (int i = 0; i < connectionStringList.Length; i++)
                         {
                             if (connectionStringList[i].IndexOf("Data Source=") != -1)
@@ -783,8 +783,7 @@ namespace BackupService
         {
             // The connection always targets the VerimSQL database on the server read from
             // Elmenex.txt.
-            DatabaseConnector connector = new DatabaseConnector(dbDataSource, "VerimSQL", dbUserId, dbPassword);
-            using (SqlConnection sqlConnection = DatabaseConnector.returnSQL())
+            using (SqlConnection sqlConnection = DatabaseConnector.GetVerimSQL())
             {
                 sqlConnection.Open();
                 // Only the row with the highest Ftpuser_id is used, so older rows never affect the

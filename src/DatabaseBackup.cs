@@ -27,13 +27,6 @@ namespace BackupService
         public ArrayList FilePaths = new ArrayList();
         public ArrayList FileSizes = new ArrayList();
 
-        public DatabaseBackup()
-        {
-            // The connector built here is never stored; the methods below get their connections
-            // from DatabaseConnector's static helpers instead.
-            DatabaseConnector cStr = new DatabaseConnector(BackupWorker.dbDataSource, "VerimSQL", BackupWorker.dbUserId, BackupWorker.dbPassword);
-        }
-
         #region Backup Companies
         /// <summary>
         /// Returns how many companies were loaded, or 0 when the query fails, so 0 means both "none
@@ -45,10 +38,9 @@ namespace BackupService
             CompanyNames.Clear();
 
             int returnValue = 0;
-            SqlConnection conn = new SqlConnection();
+            SqlConnection conn = DatabaseConnector.GetVerimSQL();
             SqlCommand cmd = new SqlCommand();
 
-            conn = DatabaseConnector.GetVerimSQLforV11();
             cmd.Connection = conn;
 
             // In the free version, or when only the latest is wanted, just the company with the
@@ -96,7 +88,7 @@ namespace BackupService
         public bool RunBackup()
         {
             using SqlCommand cmd = new SqlCommand();
-            using SqlConnection conn = DatabaseConnector.GetVerimSQLforV11();
+            using SqlConnection conn = DatabaseConnector.GetVerimSQL();
 
             cmd.Connection = conn;
 
