@@ -192,7 +192,7 @@ namespace BackupService
 
                 Log.Error(msg);
 
-                errMan.ERRInformMe(BackupWorker.registeredSerial, "-", "BackupDatabase.DatabaseBackupStart - :" + exc.Message + " #" + EventID + "002");
+                errMan.insertBackupLog(BackupWorker.registeredSerial, "-", "BackupDatabase.DatabaseBackupStart - :" + exc.Message + " #" + EventID + "002");
 
                 return false;
             }
@@ -305,7 +305,7 @@ namespace BackupService
                 Log.Error(exErrorMessage + " " + DateTime.Now.ToString());
                 ErrorLogger.VisibleError(exErrorMessage);
 
-                errMan.ERRInformMe(BackupWorker.registeredSerial, "-", "BackupDatabase.DatabaseBackupStart - :" + Exc.Message + " #" + EventID + "003");
+                errMan.insertBackupLog(BackupWorker.registeredSerial, "-", "BackupDatabase.DatabaseBackupStart - :" + Exc.Message + " #" + EventID + "003");
             }
             return retValue;
         }

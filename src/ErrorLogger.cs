@@ -42,10 +42,5 @@ namespace BackupService
         {
             ErrorLogger.insertBackupErrorLog("MusteriNo: " + customerNo + " DosyaYolu: " + filePath + " Mesaj: " + message);
         }
-
-        public void ERRInformMe(string customerNo, string filePath, string message)
-        {
-            insertBackupLog(customerNo, filePath, message);
-        }
     }
 }
