@@ -52,9 +52,9 @@ namespace BackupService
         public static string pendingText = "";
         public static string backupSerialNumber = "";
         public static string testFilePath = @"C:\Users\..\Desktop\FtpTestDosyasi.png";
-        public static string protectedSettingA = "zggiy0fsnrrvu0fsn0wv";
-        public static string protectedSettingB = "zggiyodmoB|ieg{2dqptptw2dqp2ut";
-        public static string protectedSettingC = "iq}rfy0\\jjymn/ksgvh<";
+        public static string ftpHost = "zggiy0fsnrrvu0fsn0wv";
+        public static string ftpUser = "zggiyodmoB|ieg{2dqptptw2dqp2ut";
+        public static string ftpPassword = "iq}rfy0\\jjymn/ksgvh<";
         public static string backupFolderName = "/Yedekler/";
         public static string backupRemotePath;
         public static DateTime backupPeriodStart;
@@ -624,9 +624,9 @@ namespace BackupService
             }
             // Each call transforms the current value in place, so this block must run only once
             // per process.
-            protectedSettingA = StringCipher.Encode(protectedSettingA);
-            protectedSettingB = StringCipher.Encode(protectedSettingB);
-            protectedSettingC = StringCipher.Encode(protectedSettingC);
+            ftpHost = StringCipher.Encode(ftpHost);
+            ftpUser = StringCipher.Encode(ftpUser);
+            ftpPassword = StringCipher.Encode(ftpPassword);
 
             try
             {

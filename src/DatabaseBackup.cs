@@ -244,8 +244,8 @@ namespace BackupService
                     ErrorLogger.VisibleError(msg);
                     Log.Information(msg + " " + DateTime.Now.ToString());
 
-                    RemoteTransfer.StoreFile(BackupWorker.protectedSettingA, BackupWorker.backupSerialNumber, FilePaths[i].ToString(),
-                        BackupWorker.protectedSettingB, BackupWorker.protectedSettingC);
+                    RemoteTransfer.StoreFile(BackupWorker.ftpHost, BackupWorker.backupSerialNumber, FilePaths[i].ToString(),
+                        BackupWorker.ftpUser, BackupWorker.ftpPassword);
 
                     // IsStored is a static flag read right after StoreFile, so it describes only
                     // the most recent call.
@@ -324,15 +324,15 @@ namespace BackupService
             {
                 Log.Information("İşlem Durumu:" + (counter++).ToString() + "/" + backupFiles.Count.ToString() + " " + DateTime.Now.ToString());
 
-                if (RemoteTransfer.FileExists(BackupWorker.protectedSettingA, backupFile.filePath.ToString(),
-                    BackupWorker.protectedSettingB, BackupWorker.protectedSettingC))
+                if (RemoteTransfer.FileExists(BackupWorker.ftpHost, backupFile.filePath.ToString(),
+                    BackupWorker.ftpUser, BackupWorker.ftpPassword))
                 {
                     // The record count is read before this file is marked, so each deletion lowers
                     // it by one for the next entry of the same company.
                     if (BackupRecords.CountCompanyBackups(BackupWorker.activeSerial, backupFile.companyID) > 1)
                     {
-                        if (RemoteTransfer.DeleteFile(BackupWorker.protectedSettingA, backupFile.filePath.ToString(),
-                            BackupWorker.protectedSettingB, BackupWorker.protectedSettingC))
+                        if (RemoteTransfer.DeleteFile(BackupWorker.ftpHost, backupFile.filePath.ToString(),
+                            BackupWorker.ftpUser, BackupWorker.ftpPassword))
                         {
                             string[] pathParts = backupFile.filePath.ToString().Split('/');
                             string fileName = pathParts[pathParts.Length - 1];

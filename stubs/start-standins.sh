@@ -6,11 +6,11 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 RUN=${RUN:-/tmp/yedek-run}
-# The FTP server's one user: BackupWorker.protectedSettingB and protectedSettingC as they stand.
+# The FTP server's one user: BackupWorker.ftpUser and ftpPassword as they stand.
 FTP_USER='zggiyodmoB|ieg{2dqptptw2dqp2ut'
 FTP_PASSWORD='iq}rfy0\jjymn/ksgvh<'
 
-# The host names that the code holds (protectedSettingA, the licence URL's host) point here.
+# The host names that the code holds (ftpHost, the licence URL's host) point here.
 for host in zggiy0fsnrrvu0fsn0wv api.erpvendor.example; do
   grep -q "^127.0.0.1 $host\$" /etc/hosts || echo "127.0.0.1 $host" >> /etc/hosts
 done

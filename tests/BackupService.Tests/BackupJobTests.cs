@@ -37,7 +37,7 @@ namespace BackupService.Tests
             // The record holds the remote path, and the FTP server holds the file under it.
             string remotePath = (string)env.Sql("SELECT DosyaYolu FROM ELMENEXYEDEKLEME WHERE FirmaID=3");
             Assert.Equal("/Yedekler/" + TestEnvironment.Serial + "/" + Path.GetFileName(zip), remotePath);
-            Assert.True(RemoteTransfer.FileExists("127.0.0.1", remotePath, BackupWorker.protectedSettingB, BackupWorker.protectedSettingC));
+            Assert.True(RemoteTransfer.FileExists("127.0.0.1", remotePath, BackupWorker.ftpUser, BackupWorker.ftpPassword));
             Assert.Single(Directory.GetFiles(remoteFolder, "Verim_3_*.zip", SearchOption.AllDirectories));
             Assert.Equal(1, env.Count("ELMENEXYEDEKLEMELOG WHERE FirmaID=3 AND Bildirildi=1"));
             Assert.False(new BackupRecovery().CheckPendingBackup());

@@ -19,7 +19,7 @@ namespace BackupService.Tests
         [Fact]
         public void StoreExistsAndDelete()
         {
-            string user = BackupWorker.protectedSettingB, password = BackupWorker.protectedSettingC;
+            string user = BackupWorker.ftpUser, password = BackupWorker.ftpPassword;
 
             RemoteTransfer.StoreFile("127.0.0.1", "/Yedekler/1", localFile, user, password);
 
@@ -36,7 +36,7 @@ namespace BackupService.Tests
         {
             RemoteTransfer.IsStored = true;
 
-            RemoteTransfer.StoreFile("127.0.0.1", "/Yedekler/1", localFile, BackupWorker.protectedSettingB, "yanlis");
+            RemoteTransfer.StoreFile("127.0.0.1", "/Yedekler/1", localFile, BackupWorker.ftpUser, "yanlis");
 
             Assert.False(RemoteTransfer.IsStored);
             Assert.False(Directory.Exists(Path.Combine(env.FtpFolder, "Yedekler")));

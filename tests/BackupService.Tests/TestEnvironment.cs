@@ -37,11 +37,11 @@ namespace BackupService.Tests
             BackupWorker.dbUserId = "sa";
             BackupWorker.dbPassword = "Test.Pw1";
             BackupWorker.driveLetter = Path.Combine(Folder, "D");
-            BackupWorker.protectedSettingA = "127.0.0.1";
+            BackupWorker.ftpHost = "127.0.0.1";
 
             FtpFolder = Directory.CreateDirectory(Path.Combine(Folder, "ftp")).FullName;
             ftpServer = Process.Start(new ProcessStartInfo("/usr/bin/python3", new[] { "-m", "pyftpdlib", "-i", "127.0.0.1", "-p", "21", "-w",
-                "-d", FtpFolder, "-u", BackupWorker.protectedSettingB, "-P", BackupWorker.protectedSettingC }) { RedirectStandardError = true });
+                "-d", FtpFolder, "-u", BackupWorker.ftpUser, "-P", BackupWorker.ftpPassword }) { RedirectStandardError = true });
             ftpServer.ErrorDataReceived += (s, e) => { };
             ftpServer.BeginErrorReadLine();
             WaitForPort(21);
