@@ -188,7 +188,7 @@ namespace BackupService
         }
 
         /// <summary>
-        /// Returns 0 on error as well as on no rows, which FinalizeTransfers reads as "not more
+        /// Returns 0 on error as well as on no rows, which DeleteOldBackups reads as "not more
         /// than one" and keeps the file.
         /// </summary>
         public static int CountCompanyBackups(string customerNo, string companyID)

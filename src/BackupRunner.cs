@@ -44,7 +44,7 @@ namespace BackupService
                 if (surplus > 0)
                 {
                     Log.Information(EventID + "002 Yedek sayısı sınırı aşıldı, en eski " + surplus.ToString() + " yedek sunucudan kaldırılıyor. " + DateTime.Now.ToString());
-                    databaseBackup.FinalizeTransfers(BackupFileLoader.BackupFiles.Take(surplus).ToList());
+                    databaseBackup.DeleteOldBackups(BackupFileLoader.BackupFiles.Take(surplus).ToList());
                 }
             }
             return result;

@@ -80,7 +80,7 @@ namespace BackupService
         /// day, including the one-hour-ahead fallback, it returns true; otherwise it returns true
         /// only in the free version for 1 to 20 days.
         /// </summary>
-        public static bool IsBackupDue()
+        public static bool IsLastBackupRecent()
         {
             bool result;
             DateTime backupDate = BackupScheduler.GetLastBackupDate();

@@ -49,7 +49,7 @@ namespace BackupService
         public static bool hasBackupEntitlement = false;
         private DataTable backupFolderDataTable;
         public static bool allowMultipleInstances = false;
-        public static string pendingText = "";
+        public static string lastBackupSizeKB = "";
         public static string backupSerialNumber = "";
         public static string testFilePath = @"C:\Users\..\Desktop\FtpTestDosyasi.png";
         public static string ftpHost = "zggiy0fsnrrvu0fsn0wv";
@@ -642,8 +642,8 @@ namespace BackupService
                     else
                     {
                         Serilog.Log.Information("Yarım kalan yedekleme işlemi tespit edildi! İşlem 3 saniye sonra otomatik olarak devam ettirilecek. " + DateTime.Now.ToString());
-                        BackupRunner ftpyedeklemeyap = new BackupRunner(true);
-                        if (ftpyedeklemeyap.FtpYedeklemeYapilsinmiKontrol())
+                        BackupRunner backupRunner = new BackupRunner(true);
+                        if (backupRunner.FtpYedeklemeYapilsinmiKontrol())
                         {
                             Serilog.Log.Information("Yarım kalan yedekleme işlemi başarıyla tamamlandı! Otomatik yedekleme işlemi 5 saniye sonra başlayacaktır. " + DateTime.Now.ToString());
                         }
@@ -673,15 +673,15 @@ namespace BackupService
 
             try
             {
-                // When IsBackupDue returns false and there are companies, a catch-up backup runs
-                // immediately, before the daily schedule takes over.
-                bool yedektenSonraEkstra = BackupScheduler.IsBackupDue();
-                if (!yedektenSonraEkstra && firmaSayisi > 0)
+                // When IsLastBackupRecent returns false and there are companies, a catch-up backup
+                // runs immediately, before the daily schedule takes over.
+                bool sonYedekGuncel = BackupScheduler.IsLastBackupRecent();
+                if (!sonYedekGuncel && firmaSayisi > 0)
                 {
                     string message = isFreeVersion ? "Son yedekleme işlemi 21 günden uzun süre önce yapılmış. Ücretsiz Versiyon yedek alma işlemi 5 saniye sonra otomatik olarak başlatılacak!\n\nVerileriniz için daha güncel yedek tutmak ve Versiyon yükseltme işlemi yapmak için satış temsilcisi ile iletişime geçebilirsiniz.." : "Son yedekleme işlemi 1 günden uzun süre önce yapılmış. Otomatik yedekleme işlemi 5 saniye sonra başlatılacak!";
                     Serilog.Log.Information("Son yedekleme işlemi uzun süre önce yapılmış. " + DateTime.Now.ToString() + " " + message);
-                    BackupRunner sonyedekuzakYedek = new BackupRunner(false);
-                    sonyedekuzakYedek.FtpYedeklemeYapilsinmiKontrol();
+                    BackupRunner backupRunner = new BackupRunner(false);
+                    backupRunner.FtpYedeklemeYapilsinmiKontrol();
                 }
             }
             catch (Exception ex)
@@ -698,8 +698,8 @@ namespace BackupService
                 {
                     Serilog.Log.Information("Yedek alınacak firma bulunmamaktadır. Şu an otomatik olarak sadece en son açılan firmanın yedeği alınacaktır! " + DateTime.Now.ToString());
                     backupLatestOnly = true;
-                    BackupRunner hftpyedeklemeyap = new BackupRunner(false);
-                    hftpyedeklemeyap.FtpYedeklemeYapilsinmiKontrol();
+                    BackupRunner backupRunner = new BackupRunner(false);
+                    backupRunner.FtpYedeklemeYapilsinmiKontrol();
                 }
 
                 int yedekDosyaSayisi = BackupFileLoader.LoadBackupFiles();
@@ -766,10 +766,10 @@ namespace BackupService
                     // minute skips it even while the first backup is still running.
                     _isForceWait = true;
                     backupSerialNumber = activeSerial;
-                    BackupRunner hftpyedeklemeyapB = new BackupRunner(false);
-                    hftpyedeklemeyapB.FtpYedeklemeYapilsinmiKontrol();
-                    DatabaseBackup hftpyedeklemeler = new DatabaseBackup();
-                    int firmaSayisi = hftpyedeklemeler.LoadCompanies();
+                    BackupRunner backupRunner = new BackupRunner(false);
+                    backupRunner.FtpYedeklemeYapilsinmiKontrol();
+                    DatabaseBackup databaseBackup = new DatabaseBackup();
+                    databaseBackup.LoadCompanies();
                     return;
                 }
             }

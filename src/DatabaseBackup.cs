@@ -92,7 +92,7 @@ namespace BackupService
 
             cmd.Connection = conn;
 
-            BackupRecovery myFtp;
+            BackupRecovery backupRecovery;
 
             string tmp;
             string zipFilePath;
@@ -101,7 +101,7 @@ namespace BackupService
 
             try
             {
-                myFtp = new BackupRecovery();
+                backupRecovery = new BackupRecovery();
 
                 // The file name carries the company id and a second-resolution timestamp, e.g.
                 // company 3 at 14:05:09 on 2 March 2024 gives Verim_3_02-03-2024_14-05-09, so two
@@ -133,7 +133,7 @@ namespace BackupService
                     // The path is passed without ".bak"; an empty result means compression failed,
                     // and the raw .bak is kept in that case.
                     zipFilePath =
-                        FileCompressor.ZipProcessandGeneratePublickURL(LastBackupPath, BackupWorker.activeSerial, false);
+                        FileCompressor.ZipBackup(LastBackupPath, BackupWorker.activeSerial, false);
 
                     if (string.IsNullOrEmpty(zipFilePath))
                     {
@@ -154,18 +154,18 @@ namespace BackupService
                     System.IO.FileInfo fi = new System.IO.FileInfo(LastBackupPath);
                     // Size is stored in whole kilobytes, rounded down: a 1,536,000 byte file gives
                     // "1500".
-                    BackupWorker.pendingText = (fi.Length / 1024).ToString();
+                    BackupWorker.lastBackupSizeKB = (fi.Length / 1024).ToString();
 
                     BackupFileInfo logMember = new BackupFileInfo();
 
                     logMember.filePath = LastBackupPath;
-                    logMember.fileSize = BackupWorker.pendingText;
+                    logMember.fileSize = BackupWorker.lastBackupSizeKB;
 
                     tmp = JsonConvert.SerializeObject(logMember);
-                    tmp = PayloadTagger.SendPostRequest(tmp, "Elmenex");
+                    tmp = PayloadTagger.AddTag(tmp, "Elmenex");
 
                     // Log the backup operation.
-                    bool logResult = myFtp.CreateBackupState(tmp, CompanyIds[i].ToString(), CompanyNames[i].ToString());
+                    bool logResult = backupRecovery.CreateBackupState(tmp, CompanyIds[i].ToString(), CompanyNames[i].ToString());
 
                     if (!logResult)
                     {
@@ -175,7 +175,7 @@ namespace BackupService
 
                 // The loaded logs replace the company lists, so after this point index i refers to
                 // a log record rather than to the company backed up above.
-                LoadBackupLogs(myFtp.GetBackupLogsByCustomer(CompanyIds.Count));
+                LoadBackupLogs(backupRecovery.GetBackupLogsByCustomer(CompanyIds.Count));
 
                 if (!TransferBackups())
                 {
@@ -315,7 +315,7 @@ namespace BackupService
         /// record, so its last backup is never deleted here. Stops at the first failure and returns
         /// false; an empty list returns false.
         /// </summary>
-        public bool FinalizeTransfers(List<BackupFileEntry> backupFiles)
+        public bool DeleteOldBackups(List<BackupFileEntry> backupFiles)
         {
             int counter = 1;
             bool retValue = false;

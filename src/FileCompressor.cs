@@ -11,7 +11,7 @@ namespace BackupService
         /// Compresses path + ".bak" into path + ".zip" holding that one file and returns the zip's
         /// full path; on failure it logs and returns "".
         /// </summary>
-        public static string ZipProcessandGeneratePublickURL(string path, string customerNo, bool deleteSource)
+        public static string ZipBackup(string path, string customerNo, bool deleteSource)
         {
             try
             {

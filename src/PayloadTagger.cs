@@ -8,7 +8,7 @@ namespace BackupService
         /// <summary>
         /// Returns the JSON payload with the tag added as one more property.
         /// </summary>
-        public static string SendPostRequest(string payload, string tag)
+        public static string AddTag(string payload, string tag)
         {
             JObject json = JObject.Parse(payload);
             json["tag"] = tag;

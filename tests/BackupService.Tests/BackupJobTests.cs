@@ -49,7 +49,7 @@ namespace BackupService.Tests
             string zip = Path.Combine(env.Folder, "Verim_1_yarim.zip");
             File.WriteAllText(zip, "yedek");
             BackupFileInfo info = new BackupFileInfo { filePath = zip, fileSize = "1" };
-            Assert.True(new BackupRecovery().CreateBackupState(PayloadTagger.SendPostRequest(Newtonsoft.Json.JsonConvert.SerializeObject(info), "Elmenex"), "1", "Birinci A.Ş."));
+            Assert.True(new BackupRecovery().CreateBackupState(PayloadTagger.AddTag(Newtonsoft.Json.JsonConvert.SerializeObject(info), "Elmenex"), "1", "Birinci A.Ş."));
             Assert.True(new BackupRecovery().CheckPendingBackup());
 
             Assert.True(new BackupRunner(true).FtpYedeklemeYapilsinmiKontrol());
@@ -135,7 +135,7 @@ namespace BackupService.Tests
             env.Sql("INSERT INTO ELMENEXYEDEKLEME (MusteriNo, DosyaYolu, FirmaID, SonDegisiklikTarihi) VALUES (@M, 'x', 1, @T)",
                 ("@M", TestEnvironment.Serial), ("@T", DateTime.Now.AddDays(-daysAgo).AddMinutes(-5)));
 
-            Assert.Equal(expected, BackupScheduler.IsBackupDue());
+            Assert.Equal(expected, BackupScheduler.IsLastBackupRecent());
         }
     }
 }
