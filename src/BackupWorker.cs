@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
-using IOFile = System.IO.File;
 using Path = System.IO.Path;
 using Directory = System.IO.Directory;
 using Timer = System.Timers.Timer;
@@ -397,8 +396,7 @@ namespace BackupService
                 baseDirForOpen = Path.Combine(baseDirForOpen, "..", "Verimreg.ini");
                 if (File.Exists(baseDirForOpen))
                 {
-                    string path = baseDirForOpen;
-                    string dosyaIcerik = File.ReadAllText(path);
+                    string dosyaIcerik = File.ReadAllText(baseDirForOpen);
                     // The first pattern runs on text with control characters removed and takes the
                     // token between "Title.Caption$" and "Visible" as customerGuid.
                     string temizIcerik = Regex.Replace(dosyaIcerik, @"[\x00-\x1F]", string.Empty);

@@ -293,7 +293,7 @@ namespace BackupService
                         string msg2 = "Verim_" + CompanyIds[i]?.ToString() + " sunucuya aktarımı başarısız oldu!";
                         ErrorLogger.VisibleError(msg2);
                         Log.Error(msg2 + " " + DateTime.Now.ToString());
-                        Console.WriteLine("Sunucu problemi. Tekrar deneyin.", "HATA");
+                        Console.WriteLine("Sunucu problemi. Tekrar deneyin.");
                         retValue = false;
                     }
                 }
@@ -324,17 +324,17 @@ namespace BackupService
             {
                 Log.Information("İşlem Durumu:" + (counter++).ToString() + "/" + backupFiles.Count.ToString() + " " + DateTime.Now.ToString());
 
-                if (RemoteTransfer.FileExists(BackupWorker.ftpHost, backupFile.filePath.ToString(),
+                if (RemoteTransfer.FileExists(BackupWorker.ftpHost, backupFile.filePath,
                     BackupWorker.ftpUser, BackupWorker.ftpPassword))
                 {
                     // The record count is read before this file is marked, so each deletion lowers
                     // it by one for the next entry of the same company.
                     if (BackupRecords.CountCompanyBackups(BackupWorker.activeSerial, backupFile.companyID) > 1)
                     {
-                        if (RemoteTransfer.DeleteFile(BackupWorker.ftpHost, backupFile.filePath.ToString(),
+                        if (RemoteTransfer.DeleteFile(BackupWorker.ftpHost, backupFile.filePath,
                             BackupWorker.ftpUser, BackupWorker.ftpPassword))
                         {
-                            string[] pathParts = backupFile.filePath.ToString().Split('/');
+                            string[] pathParts = backupFile.filePath.Split('/');
                             string fileName = pathParts[pathParts.Length - 1];
 
                             // Remove the local copy as well
@@ -353,7 +353,7 @@ namespace BackupService
                                 Log.Error("HATA! --> " + er.Message + " --> " + EventID + "004 " + DateTime.Now.ToString());
                             }
 
-                            retValue = BackupRecords.MarkAutoDeleted(BackupWorker.activeSerial, backupFile.filePath.ToString());
+                            retValue = BackupRecords.MarkAutoDeleted(BackupWorker.activeSerial, backupFile.filePath);
                         }
                         else
                         {
@@ -374,7 +374,7 @@ namespace BackupService
                 {
                     // A record whose remote file is already gone is only marked as auto-deleted,
                     // without touching the count.
-                    retValue = BackupRecords.MarkAutoDeleted(BackupWorker.activeSerial, backupFile.filePath.ToString());
+                    retValue = BackupRecords.MarkAutoDeleted(BackupWorker.activeSerial, backupFile.filePath);
 
                     if (!retValue)
                     {
